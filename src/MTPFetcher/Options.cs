@@ -1,3 +1,4 @@
+using System;
 using CommandLine;
 using CommandLine.Text;
 using System.Linq;
@@ -6,32 +7,24 @@ namespace MTPFetcher
 {
     class Options
     {
-        [VerbOption("getfilelist", HelpText = "Get file list from smart phone.")]
-        public GetFileListSubOptions GetFileListVerb { get; set; }
+        [Verb("getfilelist", HelpText = "Get file list from smart phone.")]
+        public class GetFileListVerb : GetFileListSubOptions { }
 
-        [VerbOption("getfile", HelpText = "Get file from smart phone.")]
-        public GetFileSubOptions GetFileVerb { get; set; }
+        [Verb("getfile", HelpText = "Get file from smart phone.")]
+        public class GetFileVerb : GetFileSubOptions { }
 
-        [VerbOption("deletefile", HelpText = "delete file from smart phone.")]
-        public GetFileSubOptions DeleteFileVerb { get; set; }
+        [Verb("deletefile", HelpText = "delete file from smart phone.")]
+        public class DeleteFileVerb : GetFileSubOptions { }
 
-        [VerbOption("getselectedfilelist", HelpText = "Get file list which user selected from smart phone.")]
-        public GetFileListSubOptions GetSelectedFileListVerb { get; set; }
+        [Verb("getselectedfilelist", HelpText = "Get file list which user selected from smart phone.")]
+        public class GetSelectedFileListVerb : GetFileListSubOptions { }
 
-        [VerbOption("getthumbnail", HelpText = "Get thumbnail from smart phone.")]
-        public GetFileSubOptions GetThumbnailVerb { get; set; }
+        [Verb("getthumbnail", HelpText = "Get thumbnail from smart phone.")]
+        public class GetThumbnailVerb : GetFileSubOptions { }
 
-        [VerbOption("getfileinfo", HelpText = "Get file information from smart phone.")]
-        public GetFileSubOptions GetFileInfoVerb { get; set; }
+        [Verb("getfileinfo", HelpText = "Get file information from smart phone.")]
+        public class GetFileInfoVerb : GetFileSubOptions { }
 
-        [ParserState]
-        public IParserState LastParserState { get; set; }
-
-        [HelpOption]
-        public string GetUsage()
-        {
-            return HelpText.AutoBuild(this,
-                (HelpText current) => HelpText.DefaultParsingErrorsHandler(this, current));
-        }
+        public static readonly Type[] Verbs = typeof(Options).GetNestedTypes();
     }
 }

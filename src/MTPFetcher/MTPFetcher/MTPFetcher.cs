@@ -25,15 +25,14 @@ namespace MTPFetcher
                 string invokedVerb = null;
                 object invokedVerbInstance = null;
 
-                var options = new Options();
-                if (!Parser.Default.ParseArguments(args, options,
-                  (verb, subOptions) =>
+                if (Parser.Default.ParseArguments(args, Options.Verbs).WithParsed(
+                  (subOptions) =>
                   {
                       // if parsing succeeds the verb name and correct instance
                       // will be passed to onVerbCommand delegate (string,object)
-                      invokedVerb = verb;
+                      invokedVerb = subOptions.GetType().GetCustomAttribute<VerbAttribute>().Name;
                       invokedVerbInstance = subOptions;
-                  }))
+                  }).Tag == ParserResultType.NotParsed)
                 {
                     // error message will have been displayed using the help text generator
                     // so no additional action is necessary

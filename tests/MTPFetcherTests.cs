@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -115,6 +116,32 @@ namespace MTPFetcher.Tests
             Assert.False(File.Exists(Path.Combine(storage, "DCIM/b.jpg")));
             Assert.Equal(handle, (uint)answer[0]["handle_id"]);
             Assert.Equal("a.jpg", (string)Run("getfilelist").Single()["file_name"]);
+        }
+
+        [Fact]
+        public void GetFileAnswersTheImagesBytes()
+        {
+            byte[] jpeg = Put("DCIM/a.jpg", Jpeg(40, 30));
+            byte[] png = Put("DCIM/b.png", Png(20, 10));
+            Put("DCIM/c.jpg", Encoding.ASCII.GetBytes("not an image"));
+
+            JToken files = Run("getfile", "-p", Param(Handle("a.jpg"), Handle("b.png"), Handle("c.jpg"), 12345));
+
+            Assert.Equal(new[] { Convert.ToBase64String(jpeg), Convert.ToBase64String(png), null, null }, files.Select(f => (string)f["file_image"]));
+            Assert.Equal(new[] { jpeg.Length, png.Length, 0, 0 }, files.Select(f => (int)f["data_size"]));
+            Assert.Equal(12345u, (uint)files[3]["handle_id"]);
+        }
+
+        [Fact]
+        public void GetThumbnailAnswersThePhonesThumbnail()
+        {
+            byte[] png = Put("DCIM/b.png", Png(20, 10));
+
+            JToken thumbnails = Run("getthumbnail", "-p", Param(Handle("b.png"), 12345));
+
+            Assert.Equal(Convert.ToBase64String(png), (string)thumbnails[0]["file_image"]);
+            Assert.Null((string)thumbnails[1]["file_image"]);
+            Assert.Equal(12345u, (uint)thumbnails[1]["handle_id"]);
         }
 
         [Fact]

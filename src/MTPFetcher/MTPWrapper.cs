@@ -268,31 +268,7 @@ namespace MTPFetcher
                 LOG.InfoFormat("get real Height&Width from image data");
                 try
                 {
-                    MemoryStream stream = new MemoryStream(input);
-                    BitmapImage bmpImg = new BitmapImage();
-                    bmpImg.BeginInit();
-                    bmpImg.StreamSource = stream;
-                    bmpImg.EndInit();
-                    switch (ImageFileDetector.DetectImageFormat(input))
-                    {
-                        case ImageFileDetector.ImageFormat.JPEG:
-                            JpegBitmapEncoder jpgEnc = new JpegBitmapEncoder();
-                            jpgEnc.Frames.Add(BitmapFrame.Create(bmpImg));
-                            org.Height = jpgEnc.Frames[0].PixelHeight;
-                            org.Width = jpgEnc.Frames[0].PixelWidth;
-                            break;
-
-                        case ImageFileDetector.ImageFormat.PNG:
-                            PngBitmapEncoder pngEnc = new PngBitmapEncoder();
-                            pngEnc.Frames.Add(BitmapFrame.Create(bmpImg));
-                            org.Height = pngEnc.Frames[0].PixelHeight;
-                            org.Width = pngEnc.Frames[0].PixelWidth;
-                            break;
-
-                        default:
-                            LOG.InfoFormat("image rawdata:{0}", Utility.FormatRawData4Logger(input));
-                            throw new Exception("Can't recognized format.");
-                    }
+                    GetImageSizeFromImageData(input, org);
                 }
                 catch (Exception ex)
                 {
@@ -302,6 +278,35 @@ namespace MTPFetcher
 
             LOG.InfoFormat("Leave");
             return org;
+        }
+
+        private void GetImageSizeFromImageData(byte[] input, ImageSize org)
+        {
+            MemoryStream stream = new MemoryStream(input);
+            BitmapImage bmpImg = new BitmapImage();
+            bmpImg.BeginInit();
+            bmpImg.StreamSource = stream;
+            bmpImg.EndInit();
+            switch (ImageFileDetector.DetectImageFormat(input))
+            {
+                case ImageFileDetector.ImageFormat.JPEG:
+                    JpegBitmapEncoder jpgEnc = new JpegBitmapEncoder();
+                    jpgEnc.Frames.Add(BitmapFrame.Create(bmpImg));
+                    org.Height = jpgEnc.Frames[0].PixelHeight;
+                    org.Width = jpgEnc.Frames[0].PixelWidth;
+                    break;
+
+                case ImageFileDetector.ImageFormat.PNG:
+                    PngBitmapEncoder pngEnc = new PngBitmapEncoder();
+                    pngEnc.Frames.Add(BitmapFrame.Create(bmpImg));
+                    org.Height = pngEnc.Frames[0].PixelHeight;
+                    org.Width = pngEnc.Frames[0].PixelWidth;
+                    break;
+
+                default:
+                    LOG.InfoFormat("image rawdata:{0}", Utility.FormatRawData4Logger(input));
+                    throw new Exception("Can't recognized format.");
+            }
         }
 
         private ImageFile CreateImageFile(uint handleId, byte[] imageData)

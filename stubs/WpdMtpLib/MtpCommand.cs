@@ -2,7 +2,8 @@
 // Each subfolder of the folder that the environment variable WPDMTP_DEVICES names is one connected phone, its name
 // the friendly name; an optional text file "manufacturer" in it gives the manufacturer. Each subfolder of a phone is
 // a storage (ids 0x00010001, 0x00010002, ... in name order); below it folders are Association objects and files are
-// objects, whose handle is derived from their path inside the phone.
+// objects, whose handle is derived from their path inside the phone. The phone keeps no separate thumbnails: GetThumb
+// answers a file's own bytes, and NoThumbnailPresent for a folder or an unknown handle.
 using System;
 using System.Globalization;
 using System.IO;
@@ -60,6 +61,10 @@ namespace WpdMtpLib
                 ? storages.ElementAtOrDefault((int)(param[0] - StorageIdBase))
                 : storages.SelectMany(s => Directory.EnumerateFileSystemEntries(s, "*", SearchOption.AllDirectories))
                     .FirstOrDefault(p => Handle(p) == handle);
+            if (code == MtpOperationCode.GetThumb && (path == null || Directory.Exists(path)))
+            {
+                return new MtpResponse(MtpResponseCode.NoThumbnailPresent, null);
+            }
             if (path == null)
             {
                 return new MtpResponse(MtpResponseCode.InvalidObjectHandle, null);
@@ -73,6 +78,7 @@ namespace WpdMtpLib
                 case MtpOperationCode.GetObjectInfo:
                     return new MtpResponse(MtpResponseCode.OK, ObjectInfoData(path));
                 case MtpOperationCode.GetObject:
+                case MtpOperationCode.GetThumb:
                     return new MtpResponse(MtpResponseCode.OK, File.ReadAllBytes(path));
                 case MtpOperationCode.DeleteObject:
                     if (Directory.Exists(path))

@@ -18,6 +18,7 @@ namespace WpdMtpLib
     {
         OK = 0x2001,
         InvalidObjectHandle = 0x2009,
+        NoThumbnailPresent = 0x2010,
     }
 
     public class MtpResponse

@@ -29,13 +29,13 @@ namespace MTPFetcher.Tests
             Directory.Delete(devices, true);
         }
 
-        // The file's bytes as written under the storage, at Modified
-        byte[] Put(string path, byte[] content)
+        // The file's bytes as written under the storage, the given days after Modified
+        byte[] Put(string path, byte[] content, int days = 0)
         {
             string full = Path.Combine(storage, path);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             File.WriteAllBytes(full, content);
-            File.SetLastWriteTime(full, Modified);
+            File.SetLastWriteTime(full, Modified.AddDays(days));
             return content;
         }
 
@@ -142,6 +142,44 @@ namespace MTPFetcher.Tests
             Assert.Equal(Convert.ToBase64String(png), (string)thumbnails[0]["file_image"]);
             Assert.Null((string)thumbnails[1]["file_image"]);
             Assert.Equal(12345u, (uint)thumbnails[1]["handle_id"]);
+        }
+
+        [Fact]
+        public void GetSelectedFileListOfAnAndroidPhoneReadsItsNewestSelection()
+        {
+            Put("DCIM/a.jpg", Jpeg(4, 3));
+            Put("DCIM/b.png", Png(2, 2));
+            Put("DCIM/c.jpg", Jpeg(4, 3));
+            Assert.Empty(Run("getselectedfilelist"));
+
+            Put("DCIM/old.bmp", Encoding.ASCII.GetBytes("haokan\nc.jpg\n"));
+            Put("DCIM/new.bmp", Encoding.ASCII.GetBytes("haokan\r\nB.PNG\r\nmissing.jpg\r\na.jpg\r\n"), 1);
+
+            JToken selected = Run("getselectedfilelist");
+
+            Assert.Equal(new[] { "b.png", "a.jpg", "new.bmp" }, selected.Select(f => (string)f["file_name"]));
+            Assert.Equal(new[] { "false", "false", "true" }, selected.Select(f => (string)f["config_file"]));
+        }
+
+        [Fact]
+        public void GetSelectedFileListOfAnIPhoneReadsItsTwoNewestFolders()
+        {
+            File.WriteAllText(Path.Combine(devices, "Phone", "manufacturer"), "Apple Inc.\n");
+            Put("DCIM/100APPLE/IMG_1.jpg", Jpeg(4, 3));
+            Put("DCIM/100APPLE/late.bmp", Encoding.ASCII.GetBytes("haokan\nIMG_1.jpg\n"), 2);
+            Put("DCIM/101APPLE/IMG_2.jpg", Jpeg(4, 3));
+            Put("DCIM/101APPLE/select.bmp", Encoding.ASCII.GetBytes("haokan\nIMG_2.jpg\nIMG_3.jpg\n"), 1);
+            Put("DCIM/102APPLE/IMG_3.jpg", Jpeg(4, 3));
+            string[] oldestFirst = { "100APPLE", "102APPLE", "101APPLE" };
+            for (int i = 0; i < oldestFirst.Length; i++)
+            {
+                Directory.SetLastWriteTime(Path.Combine(storage, "DCIM", oldestFirst[i]), Modified.AddDays(i));
+            }
+
+            JToken selected = Run("getselectedfilelist");
+
+            Assert.Equal(new[] { "IMG_2.jpg", "IMG_3.jpg", "select.bmp" }, selected.Select(f => (string)f["file_name"]));
+            Assert.Equal("true", (string)selected[2]["config_file"]);
         }
 
         [Fact]

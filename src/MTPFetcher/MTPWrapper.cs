@@ -41,10 +41,10 @@ namespace MTPFetcher
 
         class MTPObjectHandle
         {
-            public MTPObjectHandle(uint storageId, uint objectHanfle)
+            public MTPObjectHandle(uint storageId, uint objectHandle)
             {
                 StorageId = storageId;
-                ObjectHandle = objectHanfle;
+                ObjectHandle = objectHandle;
             }
             public uint StorageId { get; set; }
             public uint ObjectHandle { get; set; }
@@ -167,7 +167,7 @@ namespace MTPFetcher
             MtpResponse res = mCommand.Execute(MtpOperationCode.GetObject, new uint[] { handleId });
             WriteMTPResponse2Logger(res);
 
-            if (GodValidImageFile(res))
+            if (IsValidImageFile(res))
             {
                 byte[] data = res.Data;
                 if (0 != forceSize)
@@ -230,7 +230,7 @@ namespace MTPFetcher
             WriteMTPResponse2Logger(res);
 
             ImageFile result = null;
-            if (GodValidImageFile(res))
+            if (IsValidImageFile(res))
             {
                 byte[] data = res.Data;
                 if (0 != forceSize)
@@ -332,7 +332,7 @@ namespace MTPFetcher
             MtpResponse res = mCommand.Execute(MtpOperationCode.GetObject, new uint[] { handleId });
             WriteMTPResponse2Logger(res);
 
-            if (GodValidImageFile(res))
+            if (IsValidImageFile(res))
             {
                 MemoryStream converted = ImageFileConverter.ConvertImageSize(res.Data, imageSize);
                 imgFile = new ImageFile();
@@ -422,9 +422,9 @@ namespace MTPFetcher
             {
                 uint[] storageIds = Utils.GetUIntArray(res.Data);
 
-                foreach (uint strageId in storageIds)
+                foreach (uint storageId in storageIds)
                 {
-                    List<MTPObjectHandle> dcimHandleIds = GetDCIMFolderHandles(strageId);
+                    List<MTPObjectHandle> dcimHandleIds = GetDCIMFolderHandles(storageId);
                     storageHandleIds.AddRange(dcimHandleIds);
                 }
             }
@@ -491,7 +491,7 @@ namespace MTPFetcher
             LOG.InfoFormat("mtpResponse rawdata:{0}", Utility.FormatRawData4Logger(mtpResponse.Data));
         }
 
-        private bool GodValidImageFile(MtpResponse mtpResponse)
+        private bool IsValidImageFile(MtpResponse mtpResponse)
         {
             return mtpResponse.ResponseCode == MtpResponseCode.OK
                 && mtpResponse.Data != null

@@ -313,8 +313,7 @@ namespace MTPFetcher
         {
             LOG.InfoFormat("Enter - handleId:{0}, imageData length:{1}", handleId, imageData.Length);
 
-            ImageFile imgFile = null;
-            imgFile = new ImageFile();
+            ImageFile imgFile = new ImageFile();
             imgFile.handle_id = handleId;
             imgFile.file_image = Convert.ToBase64String(imageData);
             imgFile.data_size = imageData.Length;

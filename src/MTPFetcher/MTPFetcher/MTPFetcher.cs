@@ -180,7 +180,7 @@ namespace MTPFetcher
                 return CreateErrorStatus(1u);
             }
 
-            List<DeleteFile> bitmapDataList = new List<DeleteFile>();
+            List<DeleteFile> deleteFileList = new List<DeleteFile>();
 
             foreach (uint handleId in handleIdList)
             {
@@ -199,11 +199,11 @@ namespace MTPFetcher
                     deleteFile.del_flag = "false";
                     deleteFile.handle_id = handleId;
                 }
-                bitmapDataList.Add(deleteFile);
+                deleteFileList.Add(deleteFile);
 
             }
 
-            string json = JsonConvert.SerializeObject(bitmapDataList);
+            string json = JsonConvert.SerializeObject(deleteFileList);
             LOG.InfoFormat("Leave - result length:{0}", json.Length);
             return new MemoryStream(Encoding.UTF8.GetBytes(json));
         }
@@ -246,16 +246,16 @@ namespace MTPFetcher
                 return CreateErrorStatus(1u);
             }
 
-            List<ObjectInfo> bitmapDataList = new List<ObjectInfo>();
+            List<ObjectInfo> objectInfoList = new List<ObjectInfo>();
 
             foreach (uint handleId in handleIdList)
             {
                 ObjectInfo info = wrapper.GetFileInfo(handleId);
                 if (info != null)
-                    bitmapDataList.Add(info);
+                    objectInfoList.Add(info);
             }
 
-            string json = JsonConvert.SerializeObject(bitmapDataList);
+            string json = JsonConvert.SerializeObject(objectInfoList);
             LOG.InfoFormat("Leave - result length:{0}", json.Length);
             return new MemoryStream(Encoding.UTF8.GetBytes(json));
         }
